@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Phone.Controls;
 using System.Windows.Navigation;
-using Microsoft.Phone.Scheduler;
 using Microsoft.Phone.Shell;
 namespace LandOWar.Views
 {
