@@ -626,7 +626,7 @@ namespace LandOWar.Views
         {
             string parameter = "ShopPivot";
             // Opens MainPage with parameter=ShopPivot.
-            NavigationService.Navigate(new Uri(string.Format("/MainPage.xaml?parameter={0}", parameter), UriKind.Relative));
+            NavigationService.Navigate(new Uri(string.Format("/MainPage.xaml?parameter={0}&userID={1}", parameter, NavigationContext.QueryString["loggedInUserID"]), UriKind.Relative));
         }
 
         /// <summary>

@@ -1027,7 +1027,7 @@ namespace LandOWar.Views
         private void appBar_shop_Click(object sender, EventArgs e)
         {
             String parameter = "ShopPivot";
-            this.NavigationService.Navigate(new Uri(string.Format("/MainPage.xaml?parameter={0}", parameter),
+            this.NavigationService.Navigate(new Uri(string.Format("/MainPage.xaml?parameter={0}&userID={1}", parameter, this.NavigationContext.QueryString["loggedInUserID"]),
                   UriKind.Relative));
         }
     }

@@ -1260,7 +1260,7 @@ namespace LandOWar.Views
             string destination = "ShopPivot";
 
             // Create destination Uri.
-            Uri uri = new Uri(string.Format("/MainPage.xaml?parameter={0}", destination), UriKind.Relative);
+            Uri uri = new Uri(string.Format("/MainPage.xaml?parameter={0}&userID={1}", destination, this.userID), UriKind.Relative);
             this.NavigationService.Navigate(uri);
         }
 
