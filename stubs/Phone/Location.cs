@@ -1,6 +1,7 @@
 // Stand-in for the phone platform: the GPS (System.Device.Location). The device's position is
 // fed by the host (and the tests); every started watcher reports it.
 using System.Collections.Generic;
+using System.Windows;
 
 namespace System.Device.Location
 {
@@ -68,7 +69,8 @@ namespace System.Device.Location
             if (started.Contains(this)) return;
             started.Add(this);
             SetStatus(GeoPositionStatus.Initializing);
-            Report();
+            // The first fix comes a moment after the start, unless the watcher is stopped first.
+            Deployment.Current.Dispatcher.BeginInvoke(() => { if (started.Contains(this)) Report(); });
         }
 
         public void Stop()

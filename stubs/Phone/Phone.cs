@@ -110,10 +110,6 @@ namespace Microsoft.Phone.Controls
             set { selectedItem = value; }
         }
 
-        public override IEnumerable<UIElement> LogicalChildren
-        {
-            get { if (SelectedItem is UIElement e) yield return e; }
-        }
     }
 
     public class PivotItem : ContentControl

@@ -28,13 +28,14 @@ namespace System.Windows
         public double Opacity { get; set; } = 1;
         public event EventHandler<GestureEventArgs> Tap;
 
-        // The element and every one above it are visible.
+        // The element and every one above it are visible (a pivot shows only its selected item).
         public bool IsShown
         {
             get
             {
                 for (UIElement e = this; e != null; e = (e as FrameworkElement)?.Parent)
-                    if (e.Visibility != Visibility.Visible) return false;
+                    if (e.Visibility != Visibility.Visible
+                        || ((e as FrameworkElement)?.Parent is Microsoft.Phone.Controls.Pivot p && p.SelectedItem != e)) return false;
                 return true;
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for the phone: starts the app as the phone does (creates its App, reads the start
 // page from WMAppManifest.xml, navigates the root frame there), then takes commands, one a
-// line: show, tap NAME, type NAME TEXT, swipe NAME next|prev, pivot NAME, gps LAT LON, back.
+// line: show, tap NAME (an unnamed button by its text), type NAME TEXT, swipe NAME next|prev, pivot NAME, gps LAT LON, back.
 // After each it runs the UI queue until empty and prints the message boxes shown, then the page.
 using System;
 using System.Collections;
@@ -126,7 +126,8 @@ public class PhoneHost
 
     private void Tap(string name)
     {
-        if (Page.FindName(name) is UIElement element)
+        UIElement element = Page.FindName(name) as UIElement ?? Find(Page, b => name.Equals((b as ButtonBase)?.Content));
+        if (element != null)
         {
             if (!element.DoTap()) output.AppendLine("cannot tap " + name);
             return;
@@ -212,7 +213,19 @@ public class PhoneHost
                 return;
         }
         foreach (UIElement child in element.LogicalChildren)
-            if (child is FrameworkElement fe) Print(fe, indent + "  ");
+            if (child is FrameworkElement fe && fe.IsShown) Print(fe, indent + "  ");
+    }
+
+    // The first shown element, in the order they stand, that the test picks.
+    private static UIElement Find(FrameworkElement element, Func<UIElement, bool> test)
+    {
+        foreach (UIElement child in element.LogicalChildren)
+        {
+            if (!child.IsShown) continue;
+            if (test(child)) return child;
+            if (child is FrameworkElement fe && Find(fe, test) is UIElement found) return found;
+        }
+        return null;
     }
 
     // A list item by its public values, pictures left out.
