@@ -561,11 +561,12 @@ namespace LandOWar
             aGrid = new DataServiceCollection<LOWdb.gridOwner>(context);
 
             aGrid.LoadCompleted += loadGridData;
+            // The bounds reach half a cell past the neighbouring cells, so rounding never drops one
             aGrid.LoadAsync((from gridOwnerRow in context.gridOwners
-                              where ((gridOwnerRow.latitude >= gridLat1 - gridSpacing &&
-                              gridOwnerRow.latitude <= gridLat1 + gridSpacing &&
-                              gridOwnerRow.longitude >= gridLong1 - gridSpacing * 2 &&
-                              gridOwnerRow.longitude <= gridLong1 + gridSpacing * 2))
+                              where ((gridOwnerRow.latitude >= gridLat1 - gridSpacing * 1.5 &&
+                              gridOwnerRow.latitude <= gridLat1 + gridSpacing * 1.5 &&
+                              gridOwnerRow.longitude >= gridLong1 - gridSpacing * 3 &&
+                              gridOwnerRow.longitude <= gridLong1 + gridSpacing * 3))
                               select gridOwnerRow));
         }
 
@@ -809,6 +810,8 @@ namespace LandOWar
 
         private void MyPositionChanged(GeoPositionChangedEventArgs<GeoCoordinate> e)
         {
+            // A position queued before tracking was turned off is dropped
+            if (!trackingStarted) return;
             coordX = e.Position.Location.Latitude;
             coordY = e.Position.Location.Longitude;
             myLocation = new GeoCoordinate(coordX, coordY);
@@ -1168,7 +1171,7 @@ namespace LandOWar
 
                     errorCount2 = 0;
 
-                    if (allItemsLoaded)
+                    if (allItemsLoaded && trackingStarted && currentTerritoryType != 0)
                     {
                         attack_BTN.Visibility = Visibility.Visible;
                     }
@@ -1663,7 +1666,7 @@ namespace LandOWar
                 storeLocationTrackingStatus("on");
                 GridName_text.Visibility = Visibility.Visible;
                 GridDef_text.Visibility = Visibility.Visible;
-                attack_BTN.Visibility = Visibility.Visible;
+                attack_BTN.Visibility = currentTerritoryType != 0 ? Visibility.Visible : Visibility.Collapsed;
 
                 locationTrackMsg.Text = "";
                 locationSet_TBLK.Text = "Location Service is enabled. Location service is required by Land O'War to enable certain gameplay. Disable it if you do not wish to share your location information with Land O'War.\nFor more information, view the Privacy Policy.";
