@@ -810,8 +810,6 @@ namespace LandOWar
 
         private void MyPositionChanged(GeoPositionChangedEventArgs<GeoCoordinate> e)
         {
-            // A position queued before tracking was turned off is dropped
-            if (!trackingStarted) return;
             coordX = e.Position.Location.Latitude;
             coordY = e.Position.Location.Longitude;
             myLocation = new GeoCoordinate(coordX, coordY);
