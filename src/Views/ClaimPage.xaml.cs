@@ -385,14 +385,17 @@ namespace LandOWar.Views
         private void Selection1Changed(object sender, EventArgs e)
         {
             populateWaveCount(1);
+            wave1count_TB_TextChanged(sender, null);
         }
         private void Selection2Changed(object sender, EventArgs e)
         {
             populateWaveCount(2);
+            wave2count_TB_TextChanged(sender, null);
         }
         private void Selection3Changed(object sender, EventArgs e)
         {
             populateWaveCount(3);
+            wave3count_TB_TextChanged(sender, null);
         }
         private void collaspAllSelectors(object sender, System.Windows.Input.GestureEventArgs e)
         {
@@ -423,6 +426,8 @@ namespace LandOWar.Views
         }
         private void wave1count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(2, false);
+            ValidationError(5, false);
             try
             {
                 int num = Convert.ToInt32(wave1count_TB.Text);
@@ -526,6 +531,8 @@ namespace LandOWar.Views
         }
         private void wave2count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(3, false);
+            ValidationError(6, false);
             try
             {
                 int num = Convert.ToInt32(wave2count_TB.Text);
@@ -628,6 +635,8 @@ namespace LandOWar.Views
         }
         private void wave3count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(4, false);
+            ValidationError(7, false);
             try
             {
                 int num = Convert.ToInt32(wave3count_TB.Text);

@@ -740,6 +740,8 @@ namespace LandOWar.Views
 
         private void wave1count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(2, false);
+            ValidationError(5, false);
             try
             {
                 int troop1Count = Convert.ToInt32(this.wave1count_TB.Text);
@@ -853,6 +855,8 @@ namespace LandOWar.Views
 
         private void wave2count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(3, false);
+            ValidationError(6, false);
             try
             {
                 int troop1Count = Convert.ToInt32(this.wave2count_TB.Text);
@@ -966,6 +970,8 @@ namespace LandOWar.Views
 
         private void wave3count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(4, false);
+            ValidationError(7, false);
             try
             {
                 int troop1Count = Convert.ToInt32(this.wave3count_TB.Text);
