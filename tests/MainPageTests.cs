@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
 using LandOWar.LOWdb;
 using Xunit;
 
@@ -157,9 +154,7 @@ public class MainPageTests : AppTest
         Assert.Contains("GridName_text: Fort2 (player2)", on);
         Assert.Contains("attack_BTN: <Attack!>", on);
 
-        Do("pivot SettingsPivot");
-        Assert.True(Tree(Host.Page).OfType<HyperlinkButton>().Single(b => "Privacy Policy".Equals(b.Content)).DoTap());
-        Assert.StartsWith("== LandOWar.Views.PrivacyPolicy", Do("show"));
+        Assert.StartsWith("== LandOWar.Views.PrivacyPolicy", Page(Do("pivot SettingsPivot", "tap Privacy Policy")));
         Assert.StartsWith("== LandOWar.MainPage", Page(Do("tap OK_button")));
     }
 
@@ -175,15 +170,5 @@ public class MainPageTests : AppTest
         Assert.DoesNotContain("attack_BTN", Page(home));
         Assert.Contains("off_RBUT: (x) Off", Do("pivot SettingsPivot"));
         Assert.Contains("attack_BTN: <Manage>", Do("tap on_RBUT", "pivot HomePivot"));
-    }
-
-    private static IEnumerable<UIElement> Tree(FrameworkElement element)
-    {
-        foreach (UIElement child in element.LogicalChildren)
-        {
-            yield return child;
-            if (child is FrameworkElement fe)
-                foreach (UIElement below in Tree(fe)) yield return below;
-        }
     }
 }
