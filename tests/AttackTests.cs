@@ -99,6 +99,8 @@ public class AttackTests : AppTest
         page = Do("type wave2count_TB 0");
         Assert.DoesNotContain("errorInfo", page);
         Assert.Contains("attack_BTN: <Attack>", page);
+        // A mistake that is typed over leaves no message behind.
+        Shows("Please enter a valid number!", Do("type wave3count_TB 60", "type wave3count_TB 6x"));
 
         page = Do("type wave1count_TB 0", "type wave3count_TB 0", "tap attack_BTN");
         Assert.Contains("MessageBox: You and what army? | You can't launch an attack with no troops.", page);

@@ -198,14 +198,17 @@ namespace LandOWar.Views
         private void Selection1Changed(object sender, EventArgs e)
         {
             populateWaveCount(1);
+            wave1count_TB_TextChanged(sender, null);
         }
         private void Selection2Changed(object sender, EventArgs e)
         {
             populateWaveCount(2);
+            wave2count_TB_TextChanged(sender, null);
         }
         private void Selection3Changed(object sender, EventArgs e)
         {
             populateWaveCount(3);
+            wave3count_TB_TextChanged(sender, null);
         }
         // Collapses all the loopers.
         private void collaspAllSelectors(
@@ -218,6 +221,8 @@ namespace LandOWar.Views
         // These handlers do validation when a new number is entered as an override on entering an attack count.
         private void wave1count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(2, false);
+            ValidationError(5, false);
             try
             {
                 int wave1countvalue = Convert.ToInt32(wave1count_TB.Text);
@@ -293,6 +298,8 @@ namespace LandOWar.Views
         /// </summary>
         private void wave2count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(3, false);
+            ValidationError(6, false);
             try
             {
                 int wave2countvalue = Convert.ToInt32(wave2count_TB.Text);
@@ -362,6 +369,8 @@ namespace LandOWar.Views
         /// </summary>
         private void wave3count_TB_TextChanged(object sender, TextChangedEventArgs e)
         {
+            ValidationError(4, false);
+            ValidationError(7, false);
             try
             {
                 int wave3countvalue = Convert.ToInt32(wave3count_TB.Text);

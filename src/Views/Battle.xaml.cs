@@ -35,21 +35,13 @@ namespace LandOWar.Views
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            try
+            userID = NavigationContext.QueryString["userID"];
+            gLat = Convert.ToDouble(NavigationContext.QueryString["gLat"]);
+            gLong = Convert.ToDouble(NavigationContext.QueryString["gLong"]);
+            for (int i = 0; i < 3; i++)
             {
-                userID = NavigationContext.QueryString["userID"];
-                gLat = Convert.ToDouble(NavigationContext.QueryString["gLat"]);
-                gLong = Convert.ToDouble(NavigationContext.QueryString["gLong"]);
-                for (int i = 0; i < 3; i++)
-                {
-                    waves[i] = Convert.ToInt32(NavigationContext.QueryString["wave" + (i + 1)]);
-                    waveIDs[i] = Convert.ToInt32(NavigationContext.QueryString["wave" + (i + 1) + "ID"]);
-                }
-            }
-            catch (Exception)
-            {
-                Dispatcher.BeginInvoke(() => showResult("error"));
-                return;
+                waves[i] = Convert.ToInt32(NavigationContext.QueryString["wave" + (i + 1)]);
+                waveIDs[i] = Convert.ToInt32(NavigationContext.QueryString["wave" + (i + 1) + "ID"]);
             }
             getGridInfo();
         }
