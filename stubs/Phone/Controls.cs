@@ -2,7 +2,6 @@
 // properties and raises its events; nothing is laid out or drawn.
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Media;
 
@@ -156,15 +155,9 @@ namespace System.Windows.Controls
     public class Grid : Panel { }
     public class StackPanel : Panel { }
 
-    public class ItemCollection : Collection<object>
+    public class ItemCollection : ElementCollection<object>
     {
-        private readonly FrameworkElement owner;
-        public ItemCollection(FrameworkElement owner) { this.owner = owner; }
-        protected override void InsertItem(int index, object item)
-        {
-            FrameworkElement.Adopt(item, owner);
-            base.InsertItem(index, item);
-        }
+        public ItemCollection(FrameworkElement owner) : base(owner) { }
     }
 
     public class ItemsControl : Control

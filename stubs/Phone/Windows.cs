@@ -84,21 +84,26 @@ namespace System.Windows
         }
     }
 
-    // Children of a panel, a map or a map layer: each knows the element that holds it.
-    public class UIElementCollection : Collection<UIElement>
+    // Children of an element (a panel, a map, a list): each knows the element that holds it.
+    public class ElementCollection<T> : Collection<T>
     {
         private readonly FrameworkElement owner;
-        public UIElementCollection(FrameworkElement owner) { this.owner = owner; }
-        protected override void InsertItem(int index, UIElement item)
+        public ElementCollection(FrameworkElement owner) { this.owner = owner; }
+        protected override void InsertItem(int index, T item)
         {
             FrameworkElement.Adopt(item, owner);
             base.InsertItem(index, item);
         }
         protected override void ClearItems()
         {
-            foreach (UIElement item in this) FrameworkElement.Adopt(item, null);
+            foreach (T item in this) FrameworkElement.Adopt(item, null);
             base.ClearItems();
         }
+    }
+
+    public class UIElementCollection : ElementCollection<UIElement>
+    {
+        public UIElementCollection(FrameworkElement owner) : base(owner) { }
     }
 
     public class Application
