@@ -3,16 +3,13 @@
 // line: show, tap NAME (an unnamed button by its text), type NAME TEXT, swipe NAME next|prev, pivot NAME, gps LAT LON, back.
 // After each it runs the UI queue until empty and prints the message boxes shown, then the page.
 using System;
-using System.Collections;
 using System.Device.Location;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Controls.Maps;
