@@ -89,6 +89,7 @@ namespace LandOWar
 
         private int zoom = 14;
         private bool determineGridStatusOK = true;
+        private bool determineGridStatusAgain = false;
 
         private readonly Uri LOWdbUri = new Uri("https://odata.sqlazurelabs.com/OData.svc/v0.1/YOUR_SERVER_ID/LOWdb");
 
@@ -259,7 +260,7 @@ namespace LandOWar
                     //  Load successful, bind values if not null
                     if (ut.Count > 0)
                     {
-                        for (int n = 0; n <= 2; n++)
+                        for (int n = 0; n < ut.Count; n++)
                         {
                             int spot = ut[n].troopID;
                             switch (spot)
@@ -300,8 +301,21 @@ namespace LandOWar
         private void loadGridOwnerData(Object sender,
         LoadCompletedEventArgs e)
         {
+            // The player moved while this lookup was out: look up the cell the player is in now
+            if (determineGridStatusAgain)
+            {
+                determineGridStatusAgain = false;
+                determineGridStatusOK = true;
+                DetermineGridStatus(gridLat, gridLong);
+                return;
+            }
             try
             {
+                // A failed lookup is retried below, never shown as unclaimed land
+                if (e.Error != null)
+                {
+                    throw e.Error;
+                }
                 // Check if more pages exist, and 
                 // continue loading if thats the case
                 if (gridO.Continuation != null)
@@ -394,6 +408,7 @@ namespace LandOWar
                 if (errorCount8 < 2)
                 {
                     errorCount8 = errorCount8 + 1;
+                    determineGridStatusOK = true;
                     DetermineGridStatus(gridLat, gridLong);
                 }
                 else
@@ -847,6 +862,10 @@ namespace LandOWar
                                  select gridOwnerRow));
 
             }
+            else
+            {
+                determineGridStatusAgain = true;
+            }
 
         }
 
@@ -1271,9 +1290,9 @@ namespace LandOWar
             int currentGold = Convert.ToInt32(gold.Text);
             int val;
 
-            bool ab = int.TryParse(troop0buy.Text, out val);
-            bool bb = int.TryParse(troop1buy.Text, out val);
-            bool cb = int.TryParse(troop2buy.Text, out val);
+            bool ab = int.TryParse(troop0buy.Text, out val) && val >= 0;
+            bool bb = int.TryParse(troop1buy.Text, out val) && val >= 0;
+            bool cb = int.TryParse(troop2buy.Text, out val) && val >= 0;
 
             if (ab)
             {
@@ -1351,6 +1370,11 @@ namespace LandOWar
         private void editUserTroopsAndGold_LoadCompleted1(Object sender,
         LoadCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                editUserTroopsAndGold_LoadCompleted2(sender, e);
+                return;
+            }
             TempUsers1 = new DataServiceCollection<LOWdb.user>(context);
             TempUsers1.LoadCompleted += editUserTroopsAndGold_LoadCompleted2;
             TempUsers1.LoadAsync((from u in context.users
@@ -1379,10 +1403,10 @@ namespace LandOWar
                 else
                 {
                     //  Load successful, update userTroops count  
-                    for (int n = 0; n <= 2; n++)
+                    for (int n = 0; n < userTroops.Count; n++)
                     {
                         LOWdb.userTroop updateUserTroop = userTroops[n];
-                        updateUserTroop.quantity = updateUserTroop.quantity + change[n];
+                        updateUserTroop.quantity = updateUserTroop.quantity + change[updateUserTroop.troopID];
                     }
 
                     LOWdb.user tempUser = TempUsers1[0];
@@ -1422,7 +1446,15 @@ namespace LandOWar
         {
             this.Dispatcher.BeginInvoke(() =>
             {
-                // After all data have been saved, EnableItems(true)  AND initialize the user!
+                try
+                {
+                    context.EndSaveChanges(asynchronousResult);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("The new recruits seem to have gotten lost. Please try again.", "Error", MessageBoxButton.OK);
+                }
+                // After the save is done (or has failed), EnableItems(true)  AND initialize the user!
                 InitializeUser();
             });
         }

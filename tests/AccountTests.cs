@@ -34,7 +34,7 @@ public class AccountTests : AppTest
         Seed(new gridOwner { userID = "player1", gridName = "Home", latitude = 40.01, longitude = 50.02, gridLevel = 2, troop2 = 1, troop3 = 2, quantity1 = 10 });
         LOWdb db = Db;
         user away = db.users.ToList().Single();
-        away.lastLogin = DateTime.Now.AddHours(-5);
+        away.lastLogin = DateTime.UtcNow.AddHours(-5);
         db.BeginSaveChanges(null, null);
 
         string output = LogIn("player1");
@@ -44,7 +44,7 @@ public class AccountTests : AppTest
         Assert.StartsWith("== LandOWar.MainPage", Page(output));
         user back = Db.users.ToList().Single();
         Assert.Equal(1250, back.gold);
-        Assert.True(DateTime.Now - back.lastLogin < TimeSpan.FromMinutes(1));
+        Assert.True(DateTime.UtcNow - back.lastLogin < TimeSpan.FromMinutes(1));
     }
 
     [Fact]
@@ -52,11 +52,38 @@ public class AccountTests : AppTest
     {
         SeedPlayer("player1");
         LOWdb db = Db;
-        db.users.ToList().Single().lastLogin = DateTime.Now.AddDays(-10);
+        db.users.ToList().Single().lastLogin = DateTime.UtcNow.AddDays(-10);
         db.BeginSaveChanges(null, null);
 
         Assert.Contains("You collect 4800gold in taxes.", LogIn("player1"));
         Assert.Equal(5300, Db.users.ToList().Single().gold);
+    }
+
+    [Fact]
+    public void LogIn_CountsTheHoursAwayInUtc_OnAPhoneOutsideUtc()
+    {
+        string zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            SeedPlayer("player1");
+            // The player logs in again five hours after the last login.
+            for (int login = 0; login < 2; login++)
+            {
+                LOWdb db = Db;
+                user player = db.users.ToList().Single();
+                player.lastLogin = player.lastLogin.AddHours(-5);
+                db.BeginSaveChanges(null, null);
+                Assert.Contains("You collect 500gold in taxes.", LogIn("player1"));
+            }
+            Assert.Equal(1500, Db.users.ToList().Single().gold);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
@@ -88,6 +115,27 @@ public class AccountTests : AppTest
         Assert.Contains("Username is already in use!!", taken);
         Assert.StartsWith("== LandOWar.Views.Registration", Page(taken));
         Assert.Single(Db.users.ToList());
+    }
+
+    [Fact]
+    public void Registration_ReportsAFailedNameCheckOrSave_AndStaysOnThePage()
+    {
+        Start();
+        Do("tap reg_LINK", "tap Allow_CHECKBOX", "tap button1", "type userID_register player1",
+            "type password_register secret1", "type passwordcfm_register secret1", "tap agreementBox");
+
+        Action mend = BreakSet("users");
+        string check = Do("tap register_button");
+        Assert.Contains("MessageBox: Registration Failed... | Error connecting to Server...", check);
+        Assert.StartsWith("== LandOWar.Views.Registration", Page(check));
+        mend();
+
+        BreakSetAfterNextCommand("users");
+        string save = Do("tap register_button");
+        Assert.Contains("MessageBox: Registration Failed... | Error connecting to Server...", save);
+        Assert.DoesNotContain("Registration Successful!", save);
+        Assert.StartsWith("== LandOWar.Views.Registration", Page(save));
+        Assert.Empty(Db.userTroops.ToList());
     }
 
     [Fact]

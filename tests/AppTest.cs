@@ -55,8 +55,28 @@ public abstract class AppTest : IDisposable
     // A player as registration leaves one: 500 gold and 50 of each troop type.
     protected void SeedPlayer(string userID, string password = "secret1")
     {
-        Seed(new user { userID = userID, password = password, email = "", gold = 500, lastLogin = DateTime.Now });
+        Seed(new user { userID = userID, password = password, email = "", gold = 500, lastLogin = DateTime.UtcNow });
         Seed(Enumerable.Range(0, 3).Select(i => new userTroop { userID = userID, troopID = i, quantity = 50 }).ToArray());
+    }
+
+    // Makes an entity set unreadable, as a failing data service would: its loads and saves fail.
+    // Returns what mends it.
+    protected Action BreakSet(string entitySet)
+    {
+        string path = Path.Combine(Store, entitySet + ".json");
+        string kept = File.Exists(path) ? File.ReadAllText(path) : "[]";
+        Directory.CreateDirectory(Store);
+        File.WriteAllText(path, "not json");
+        return () => File.WriteAllText(path, kept);
+    }
+
+    // Breaks the set once the next command's own handler has run: the loads that it starts read the
+    // set whole, and what comes after them fails.
+    protected Action BreakSetAfterNextCommand(string entitySet)
+    {
+        Action mend = null;
+        Deployment.Current.Dispatcher.BeginInvoke(() => mend = BreakSet(entitySet));
+        return () => mend();
     }
 
     // Starts the app and logs in; returns what the login printed.

@@ -73,6 +73,11 @@ public class AttackTests : AppTest
         Assert.Equal(new object[] { "playerB", 0, 0, 0 }, new object[] { empty.userID, empty.quantity1, empty.quantity2, empty.quantity3 });
         Assert.Equal(new[] { 10, 70, 35 }, Troops("playerA"));
         Assert.Equal(new[] { "playerA", "playerB", "playerB" }, Db.battles.ToList().OrderBy(b => b.latitude).Select(b => b.winner));
+
+        // A battle that can't be saved is no win.
+        BreakSet("battles");
+        Assert.Contains("Error processing battle.", Open("/Views/Battle.xaml?gLat=40.02&wave1=100&wave2=100&wave3=100" + waves));
+        Assert.Equal("playerB", Db.gridOwners.ToList().Single(g => g.latitude == 40.02).userID);
     }
 
     [Fact]

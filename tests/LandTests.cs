@@ -42,7 +42,7 @@ public class LandTests : AppTest
     [Fact]
     public void Claim_ShowsTheFirstMistakeInOrder_AndHidesDeployWhileAnyIsSet()
     {
-        Seed(new user { userID = "player1", password = "secret1", email = "", gold = 0, lastLogin = DateTime.Now });
+        Seed(new user { userID = "player1", password = "secret1", email = "", gold = 0, lastLogin = DateTime.UtcNow });
         Seed(new userTroop { userID = "player1", troopID = 0, quantity = 200 }, new userTroop { userID = "player1", troopID = 1, quantity = 50 },
             new userTroop { userID = "player1", troopID = 2, quantity = 60 });
         LogIn("player1");
@@ -69,6 +69,32 @@ public class LandTests : AppTest
     }
 
     [Fact]
+    public void Claim_ReportsAFailedLookupOrSave_AndARetryClaimsOnce()
+    {
+        SeedPlayer("player1");
+        LogIn("player1");
+        Do(Here, "tap attack_BTN", "type wave1count_TB 20", "type landName Fort 1");
+
+        Action mend = BreakSet("gridOwners");
+        Assert.Contains("MessageBox: Error | Loading data failed. Please try again.", Do("tap attack_BTN"));
+        mend();
+        Assert.Empty(Db.gridOwners.ToList());
+
+        mend = BreakSetAfterNextCommand("userTroops");
+        string save = Do("tap attack_BTN");
+        Assert.Contains("MessageBox: Error | Deploying troops failed. Please try again.", save);
+        Assert.DoesNotContain("Troops Deployed!", save);
+        Assert.StartsWith("== LandOWar.Views.ClaimPage", Page(save));
+        Assert.Empty(Db.gridOwners.ToList());
+        mend();
+
+        string retry = Do("tap attack_BTN");
+        Assert.Single(retry.Split('\n'), line => line.Contains("Troops Deployed!"));
+        Assert.Equal("Fort 1", Db.gridOwners.ToList().Single().gridName);
+        Assert.Equal(new[] { 30, 0, 0 }, Db.userTroops.ToList().OrderBy(t => t.troopID).Select(t => t.quantity));
+    }
+
+    [Fact]
     public void Manage_AddsTroopsToTheGarrisonAndRenames()
     {
         SeedPlayer("player1");
@@ -87,6 +113,41 @@ public class LandTests : AppTest
         Assert.Equal(new object[] { "New Fort", 1, 2, 0, 30, 50, 15 },
             new object[] { land.gridName, land.troop1, land.troop2, land.troop3, land.quantity1, land.quantity2, land.quantity3 });
         Assert.Equal(new[] { 45, 40, 30 }, Db.userTroops.ToList().OrderBy(t => t.troopID).Select(t => t.quantity));
+    }
+
+    [Fact]
+    public void Manage_ForAPlayerWithFewerThanThreeTroopTypes()
+    {
+        Seed(new user { userID = "player1", password = "secret1", email = "", gold = 0, lastLogin = DateTime.UtcNow });
+        Seed(new userTroop { userID = "player1", troopID = 0, quantity = 50 }, new userTroop { userID = "player1", troopID = 1, quantity = 40 });
+        Seed(new gridOwner { userID = "player1", gridName = "Fort 1", latitude = 40.01, longitude = 50.02, gridLevel = 1, troop1 = 0, troop2 = 1, troop3 = 2, quantity1 = 10, quantity2 = 10, quantity3 = 10 });
+        LogIn("player1");
+
+        string output = Do(Here, "tap attack_BTN", "type wave1count_TB 5", "type wave2count_TB 5", "type wave3count_TB 0", "tap attack_BTN");
+
+        Assert.Contains("MessageBox: Area Reinforced | Troops Deployed!", output);
+        Assert.Equal(new[] { 45, 35 }, Db.userTroops.ToList().OrderBy(t => t.troopID).Select(t => t.quantity));
+    }
+
+    [Fact]
+    public void Manage_ReportsAFailedTroopLoadOrSave_AndKeepsTheGarrison()
+    {
+        SeedPlayer("player1");
+        Seed(new gridOwner { userID = "player1", gridName = "Fort 1", latitude = 40.01, longitude = 50.02, gridLevel = 1, troop1 = 0, troop2 = 1, troop3 = 2, quantity1 = 20, quantity2 = 10, quantity3 = 10 });
+        LogIn("player1");
+        Do(Here, "tap attack_BTN", "type wave1count_TB 10");
+
+        Action mend = BreakSet("userTroops");
+        Assert.Contains("MessageBox: Error | Re-setting troops failed. Please try again.", Do("tap attack_BTN"));
+        Assert.Equal(20, Db.gridOwners.ToList().Single().quantity1);
+        mend();
+
+        BreakSetAfterNextCommand("userTroops");
+        string save = Do("tap attack_BTN");
+        Assert.Contains("MessageBox: Error | Deploying troops failed. Please try again.", save);
+        Assert.DoesNotContain("Troops Deployed!", save);
+        Assert.StartsWith("== LandOWar.Views.ManagePage", Page(save));
+        Assert.Equal(20, Db.gridOwners.ToList().Single().quantity1);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Device.Location;
 using System.Linq;
 using LandOWar.LOWdb;
 using Xunit;
@@ -61,6 +62,32 @@ public class MainPageTests : AppTest
     }
 
     [Fact]
+    public void HomeMap_MovingWhileACellIsLookedUp_ShowsTheNewCell()
+    {
+        SeedTwoPlayersWithLand();
+        LogIn("player1");
+
+        // The enemy cell's lookup is still out when the player reaches the free cell.
+        GeoCoordinateWatcher.DevicePosition = new GeoCoordinate(40.0234, 50.0511);
+        string free = Page(Do(FreeCell));
+        Assert.Contains("GridName_text: Unclaimed Land", free);
+        Assert.Contains("attack_BTN: <Claim It!>", free);
+    }
+
+    [Fact]
+    public void HomeMap_AFailedCellLookupIsRetriedAndReported_NeverShownAsUnclaimed()
+    {
+        SeedTwoPlayersWithLand();
+        LogIn("player1");
+
+        BreakSet("gridOwners");
+        string output = Do(EnemyCell);
+        Assert.Contains("MessageBox: Error | Failed to initialize current grid status. Please reload the page.", output);
+        Assert.DoesNotContain("Unclaimed Land", output);
+        Assert.DoesNotContain("attack_BTN", Page(output));
+    }
+
+    [Fact]
     public void Shop_BuyTakesTheGoldAndAddsTheTroops()
     {
         SeedTwoPlayersWithLand();
@@ -78,7 +105,7 @@ public class MainPageTests : AppTest
     }
 
     [Fact]
-    public void Shop_RefusesMoreThanTheGoldAndWhatIsNotANumber()
+    public void Shop_RefusesMoreThanTheGold_ANegativeCount_AndWhatIsNotANumber()
     {
         SeedPlayer("player1");
         LogIn("player1");
@@ -88,8 +115,21 @@ public class MainPageTests : AppTest
         string notANumber = Do("type troop2buy 2.5", "tap buy_BTN");
         Assert.Contains("MessageBox: Wait...What? | Sorrry, but we only accept gold pieces.", notANumber);
         Assert.Contains("troop0buy: [0]", notANumber);
+        Assert.Contains("MessageBox: Wait...What? | Sorrry, but we only accept gold pieces.", Do("type troop1buy -5", "tap buy_BTN"));
         Assert.Equal(500, Db.users.ToList().Single().gold);
         Assert.All(Db.userTroops.ToList(), t => Assert.Equal(50, t.quantity));
+    }
+
+    [Fact]
+    public void Shop_AFailedTroopLoadTakesNoGold()
+    {
+        SeedPlayer("player1");
+        LogIn("player1");
+        Do("pivot ShopPivot", "type troop0buy 5");
+
+        BreakSet("userTroops");
+        Assert.Contains("MessageBox: Error | The new recruits seem to have gotten lost. Please try again.", Do("tap buy_BTN"));
+        Assert.Equal(500, Db.users.ToList().Single().gold);
     }
 
     [Fact]

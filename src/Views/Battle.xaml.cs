@@ -176,6 +176,15 @@ namespace LandOWar.Views
         {
             Dispatcher.BeginInvoke(() =>
             {
+                try
+                {
+                    context.EndSaveChanges(asynchronousResult);
+                }
+                catch (Exception)
+                {
+                    showResult("error");
+                    return;
+                }
                 showResult(won ? "win" : "lose");
             });
         }

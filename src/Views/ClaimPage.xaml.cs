@@ -72,7 +72,7 @@ namespace LandOWar.Views
                 {
                     if (userTroops.Count > 0)
                     {
-                        for (int i = 0; i < 3; i++)
+                        for (int i = 0; i < userTroops.Count; i++)
                         {
                             if (userTroops[i].troopID == 0)
                             {
@@ -118,6 +118,7 @@ namespace LandOWar.Views
         private void getSetGridInfo()
         {
             var gridInfoQuery = from add in context.gridOwners where add.latitude == gLat && add.longitude == gLong select add;
+            gridInfo.LoadCompleted -= DeployTroops;
             gridInfo.LoadCompleted += DeployTroops;
             gridInfo.LoadAsync(gridInfoQuery);
         }
@@ -125,7 +126,14 @@ namespace LandOWar.Views
         {
             try
             {
-                if (gridInfo.Continuation != null)
+                if (e.Error != null)
+                {
+                    MessageBox.Show("Loading data failed. Please try again.", "Error", MessageBoxButton.OK);
+                    attack_BTN.Content = "Deploy Troops!";
+                    EnableItems(true);
+                    canDeploy = true;
+                }
+                else if (gridInfo.Continuation != null)
                 {
                     gridInfo.LoadNextPartialSetAsync();
                 }
@@ -169,7 +177,7 @@ namespace LandOWar.Views
             }
             catch
             {
-                MessageBox.Show("Someone else has claimed this land!", "Error", MessageBoxButton.OK);
+                MessageBox.Show("Deploying troops failed. Please try again.", "Error", MessageBoxButton.OK);
                 attack_BTN.Content = "Deploy Troops!";
                 EnableItems(true);
                 canDeploy = true;
@@ -180,6 +188,18 @@ namespace LandOWar.Views
         {
             Dispatcher.BeginInvoke(() =>
             {
+                try
+                {
+                    context.EndSaveChanges(asynchronousResult);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("Deploying troops failed. Please try again.", "Error", MessageBoxButton.OK);
+                    attack_BTN.Content = "Deploy Troops!";
+                    EnableItems(true);
+                    canDeploy = true;
+                    return;
+                }
                 MessageBox.Show("Troops Deployed!", "Territory Claimed!", MessageBoxButton.OK);
                 attack_BTN.Content = "Deploy Troops!";
                 EnableItems(true);

@@ -225,7 +225,7 @@ namespace LandOWar.Views
                     user oneUser = users[0];
 
                     oneUser.gold = (oneUser.gold + goldChangeTemp);
-                    oneUser.lastLogin = DateTime.Now;
+                    oneUser.lastLogin = DateTime.Now.ToUniversalTime();
                 }
                 context.BeginSaveChanges(SaveDoneNull, null);
             }
@@ -246,6 +246,15 @@ namespace LandOWar.Views
                 login_BTN.Opacity = 1;
                 error_TBLK.Text = "";
                 reg_LINK.Visibility = Visibility.Visible;
+                try
+                {
+                    context.EndSaveChanges(asynchronousResult);
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("Error connecting to Server...", "Error", MessageBoxButton.OK);
+                    return;
+                }
                 MessageBox.Show("Your citizens are elated at your return. You collect "+(numberOfHours * incomePerHour)+"gold in taxes.", "Welcome Back!!", MessageBoxButton.OK);
                 this.NavigationService.Navigate(new Uri("/MainPage.xaml?userID=" + currentUserID, UriKind.Relative));
             });

@@ -115,7 +115,7 @@ namespace LandOWar.Views
                 {
                     if (this.userTroops.Count > 0)
                     {
-                        for (int i = 0; i < 3; i++)
+                        for (int i = 0; i < this.userTroops.Count; i++)
                         {
                             switch (this.userTroops[i].troopID)
                             {
@@ -189,7 +189,7 @@ namespace LandOWar.Views
                 if (errorCount2 < 2)
                 {
                     errorCount2++;
-                    getSetGridInfo();
+                    removeAtkTroops(this.userID);
                 }
                 else
                 {
@@ -209,6 +209,7 @@ namespace LandOWar.Views
                 var q = from add in context.gridOwners
                         where (add.latitude == gLat) && (add.longitude == gLong)
                         select add;
+                this.gridInfo.LoadCompleted -= DeployTroops;
                 this.gridInfo.LoadCompleted += DeployTroops;
                 this.gridInfo.LoadAsync(q);
             }
@@ -242,6 +243,7 @@ namespace LandOWar.Views
             var q = (from add in context.gridOwners
                     where (add.latitude == gLat) && (add.longitude == gLong)
                     select add);
+            this.gridInfo2.LoadCompleted -= GetGridTroopsInfo;
             this.gridInfo2.LoadCompleted += GetGridTroopsInfo;
             this.gridInfo2.LoadAsync(q);
            
@@ -305,6 +307,10 @@ namespace LandOWar.Views
                         }
                         dataStuffLoaded = true;
                         EnableItems(true);
+                    }
+                    else
+                    {
+                        MessageBox.Show("Loading troops data failed. Please try again.", "Error", MessageBoxButton.OK);
                     }
                 }
                 errorCount3 = 0;
@@ -396,6 +402,18 @@ namespace LandOWar.Views
         {
             Dispatcher.BeginInvoke(() =>
                 {
+                    try
+                    {
+                        this.context.EndSaveChanges(asynchronousResult);
+                    }
+                    catch (Exception)
+                    {
+                        MessageBox.Show("Deploying troops failed. Please try again.", "Error", MessageBoxButton.OK);
+                        attack_BTN.Content = @"Deploy Additional Troops!";
+                        EnableItems(true);
+                        canDeploy = true;
+                        return;
+                    }
                     MessageBox.Show("Troops Deployed!", "Area Reinforced", MessageBoxButton.OK);
                     attack_BTN.Content = @"Deploy Additional Troops!";
                     EnableItems(true);

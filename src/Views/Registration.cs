@@ -81,7 +81,14 @@ namespace LandOWar.Views
         }
         private void register1(object sender, LoadCompletedEventArgs e)
         {
-            if (users.Continuation != null)
+            if (e.Error != null)
+            {//The name could not be checked
+                MessageBox.Show("Error connecting to Server...", "Registration Failed...", MessageBoxButton.OK);
+                register_button.IsEnabled = true;
+                register_button.Opacity = 1;
+                processingBlk.Visibility = Visibility.Collapsed;
+            }
+            else if (users.Continuation != null)
             {
                 users.LoadNextPartialSetAsync();
             }
@@ -92,7 +99,7 @@ namespace LandOWar.Views
                 if (users.Count == 0)
                 {//Successfully register request -> add row to database -> grant bonus gold -> navigate to main panel page
                     DataServiceCollection<user> newUser = new DataServiceCollection<user>(context);
-                    user newguy = new user { userID = currentUserID, password = password_register.Password, email = email_register.Text, gold = 500, lastLogin = DateTime.Now };
+                    user newguy = new user { userID = currentUserID, password = password_register.Password, email = email_register.Text, gold = 500, lastLogin = DateTime.Now.ToUniversalTime() };
                     newUser.Add(newguy);
 
                     //add initial troop data
@@ -122,6 +129,15 @@ namespace LandOWar.Views
                     register_button.IsEnabled = true;
                     register_button.Opacity = 1;
                     processingBlk.Visibility = Visibility.Collapsed;
+                    try
+                    {
+                        context.EndSaveChanges(asynchronousResult);
+                    }
+                    catch (Exception)
+                    {
+                        MessageBox.Show("Error connecting to Server...", "Registration Failed...", MessageBoxButton.OK);
+                        return;
+                    }
                     passwordcfm_register.Password = "";
                     password_register.Password = "";
                     userID_register.Text = "";

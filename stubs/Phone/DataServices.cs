@@ -67,31 +67,47 @@ namespace System.Data.Services.Client
             return new DataServiceQuery<T>(new StoreQueryProvider(this, entitySetName, typeof(T)));
         }
 
-        // Writes the changes to the store now; the callback is queued on the UI dispatcher.
+        // Writes the changes to the store now; the callback is queued on the UI dispatcher. A save that fails
+        // (a set that can't be read or written) is reported by EndSaveChanges, and its changes stay pending.
         public IAsyncResult BeginSaveChanges(AsyncCallback callback, object state)
         {
-            foreach (var set in entries.Where(e => e.Added || Serialize(e.Entity) != e.Snapshot).GroupBy(e => e.EntitySet))
-            {
-                Type type = set.First().Entity.GetType();
-                List<object> rows = ReadSet(type, set.Key).Cast<object>().ToList();
-                foreach (Entry e in set)
-                {
-                    object[] key = KeyOf(e.Entity);
-                    rows.RemoveAll(r => CompareKeys(KeyOf(r), key) == 0 || (e.SnapshotKey != null && CompareKeys(KeyOf(r), e.SnapshotKey) == 0));
-                    rows.Add(e.Entity);
-                }
-                WriteSet(type, set.Key, rows);
-            }
-            foreach (Entry e in entries)
-            {
-                e.Added = false;
-                e.Snapshot = Serialize(e.Entity);
-                e.SnapshotKey = KeyOf(e.Entity);
-            }
             var done = new TaskCompletionSource<object>(state);
-            done.SetResult(null);
+            try
+            {
+                // Every changed set is read before any is written, so a set that can't be read fails the whole save.
+                var sets = entries.Where(e => e.Added || Serialize(e.Entity) != e.Snapshot).GroupBy(e => e.EntitySet)
+                    .Select(set => (set, rows: ReadSet(set.First().Entity.GetType(), set.Key).Cast<object>().ToList())).ToList();
+                foreach (var (set, rows) in sets)
+                {
+                    Type type = set.First().Entity.GetType();
+                    foreach (Entry e in set)
+                    {
+                        object[] key = KeyOf(e.Entity);
+                        rows.RemoveAll(r => CompareKeys(KeyOf(r), key) == 0 || (e.SnapshotKey != null && CompareKeys(KeyOf(r), e.SnapshotKey) == 0));
+                        rows.Add(e.Entity);
+                    }
+                    WriteSet(type, set.Key, rows);
+                }
+                foreach (Entry e in entries)
+                {
+                    e.Added = false;
+                    e.Snapshot = Serialize(e.Entity);
+                    e.SnapshotKey = KeyOf(e.Entity);
+                }
+                done.SetResult(null);
+            }
+            catch (Exception error)
+            {
+                done.SetException(error);
+            }
             if (callback != null) System.Windows.Deployment.Current.Dispatcher.BeginInvoke(() => callback(done.Task));
             return done.Task;
+        }
+
+        // Ends a save: throws the error that made it fail.
+        public void EndSaveChanges(IAsyncResult asyncResult)
+        {
+            ((Task)asyncResult).GetAwaiter().GetResult();
         }
 
         // Tracks an entity read from the store, with a snapshot of its values.
