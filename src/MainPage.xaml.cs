@@ -1290,15 +1290,15 @@ namespace LandOWar
             int currentGold = Convert.ToInt32(gold.Text);
             int val;
 
-            bool ab = int.TryParse(troop0buy.Text, out val) && val >= 0;
-            bool bb = int.TryParse(troop1buy.Text, out val) && val >= 0;
-            bool cb = int.TryParse(troop2buy.Text, out val) && val >= 0;
+            bool troop0OK = int.TryParse(troop0buy.Text, out val) && val >= 0;
+            bool troop1OK = int.TryParse(troop1buy.Text, out val) && val >= 0;
+            bool troop2OK = int.TryParse(troop2buy.Text, out val) && val >= 0;
 
-            if (ab)
+            if (troop0OK)
             {
-                if (bb)
+                if (troop1OK)
                 {
-                    if (cb)
+                    if (troop2OK)
                     {
                         int Troop1 = Convert.ToInt32(troop0buy.Text) * 10;
                         int Troop2 = Convert.ToInt32(troop1buy.Text) * 10;
@@ -1425,12 +1425,12 @@ namespace LandOWar
                 if (errorCount1 < 2)
                 {
                     errorCount1 = errorCount1 + 1;
-                    int ab = Convert.ToInt32(troop0buy.Text) * 10;
-                    int bb = Convert.ToInt32(troop1buy.Text) * 10;
-                    int cb = Convert.ToInt32(troop2buy.Text) * 10;
-                    int db = ab + bb + cb;
+                    int Troop1 = Convert.ToInt32(troop0buy.Text) * 10;
+                    int Troop2 = Convert.ToInt32(troop1buy.Text) * 10;
+                    int Troop3 = Convert.ToInt32(troop2buy.Text) * 10;
+                    int Total = Troop1 + Troop2 + Troop3;
                     editUserTroopsAndGold(currentUser.userID,
-                               Convert.ToInt32(troop0buy.Text), Convert.ToInt32(troop1buy.Text), Convert.ToInt32(troop2buy.Text), -db);
+                               Convert.ToInt32(troop0buy.Text), Convert.ToInt32(troop1buy.Text), Convert.ToInt32(troop2buy.Text), -Total);
 
                 }
                 else

@@ -559,11 +559,10 @@ namespace LandOWar.Views
             Double.TryParse(gridLatString, out gLat);
             gridLatString = NavigationContext.QueryString["gridLong"];
             Double.TryParse(gridLatString, out gLong);
-            // Despite their names, these three hold the troop type IDs, not the counts. An ID
-            // stays empty if no digit matches.
-            string wave1count = "";
-            string wave2count = "";
-            string wave3count = "";
+            // The troop type IDs of the three waves. An ID stays empty if no digit matches.
+            string wave1ID = "";
+            string wave2ID = "";
+            string wave3ID = "";
             // Blocks only the case where all three waves are exactly 0. Any single nonzero wave is
             // enough to proceed.
             if (int.Parse(wave1count_TB.Text) == 0 && int.Parse(wave2count_TB.Text) == 0 && int.Parse(wave3count_TB.Text) == 0)
@@ -577,39 +576,39 @@ namespace LandOWar.Views
                 // run in the order 0, 1, 2.
                 if (loopingSelector1.DataSource.SelectedItem.ToString().Contains("0"))
                 {
-                    wave1count = "0";
+                    wave1ID = "0";
                 }
                 else if (loopingSelector1.DataSource.SelectedItem.ToString().Contains("1"))
                 {
-                    wave1count = "1";
+                    wave1ID = "1";
                 }
                 else if (loopingSelector1.DataSource.SelectedItem.ToString().Contains("2"))
                 {
-                    wave1count = "2";
+                    wave1ID = "2";
                 }
                 if (loopingSelector2.DataSource.SelectedItem.ToString().Contains("0"))
                 {
-                    wave2count = "0";
+                    wave2ID = "0";
                 }
                 else if (loopingSelector2.DataSource.SelectedItem.ToString().Contains("1"))
                 {
-                    wave2count = "1";
+                    wave2ID = "1";
                 }
                 else if (loopingSelector2.DataSource.SelectedItem.ToString().Contains("2"))
                 {
-                    wave2count = "2";
+                    wave2ID = "2";
                 }
                 if (loopingSelector3.DataSource.SelectedItem.ToString().Contains("0"))
                 {
-                    wave3count = "0";
+                    wave3ID = "0";
                 }
                 else if (loopingSelector3.DataSource.SelectedItem.ToString().Contains("1"))
                 {
-                    wave3count = "1";
+                    wave3ID = "1";
                 }
                 else if (loopingSelector3.DataSource.SelectedItem.ToString().Contains("2"))
                 {
-                    wave3count = "2";
+                    wave3ID = "2";
                 }
                 // Pass in the troop values.
                 NavigationService.Navigate(new Uri("/Views/Battle.xaml"
@@ -619,9 +618,9 @@ namespace LandOWar.Views
                                                         + "&wave1=" + wave1count_TB.Text
                                                         + "&wave2=" + wave2count_TB.Text
                                                         + "&wave3=" + wave3count_TB.Text
-                                                        + "&wave1ID=" + wave1count
-                                                        + "&wave2ID=" + wave2count
-                                                        + "&wave3ID=" + wave3count
+                                                        + "&wave1ID=" + wave1ID
+                                                        + "&wave2ID=" + wave2ID
+                                                        + "&wave3ID=" + wave3ID
                                                         , UriKind.Relative));
             }
         }

@@ -152,15 +152,15 @@ namespace LandOWar.Views
                         newGrid.latitude = gLat;
                         newGrid.longitude = gLong;
                         newGrid.gridLevel = 1;
-                        StringBuilder newString2 = new StringBuilder();
+                        StringBuilder filteredName = new StringBuilder();
                         foreach (char c in landName.Text)
                             if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z') ||
                                 (c >= 'a' && c <= 'z') || c == Convert.ToChar(" ") || c == '.' || c == '_')
-                                newString2.Append(c);
-                        if (string.IsNullOrWhiteSpace(newString2.ToString()) || string.IsNullOrEmpty(newString2.ToString()))
+                                filteredName.Append(c);
+                        if (string.IsNullOrWhiteSpace(filteredName.ToString()) || string.IsNullOrEmpty(filteredName.ToString()))
                         { newGrid.gridName = "My Place"; }
                         else
-                        { newGrid.gridName = newString2.ToString(); }
+                        { newGrid.gridName = filteredName.ToString(); }
                         var newClaim = new DataServiceCollection<gridOwner>(context);
                         newClaim.Add(newGrid);
                         context.BeginSaveChanges(SaveDoneCB, null);
@@ -450,9 +450,9 @@ namespace LandOWar.Views
             ValidationError(5, false);
             try
             {
-                int num = Convert.ToInt32(wave1count_TB.Text);
+                int wave1countvalue = Convert.ToInt32(wave1count_TB.Text);
 
-                if (num < 0 || (num % 1) != 0)
+                if (wave1countvalue < 0 || (wave1countvalue % 1) != 0)
                 {
                     wave1count_TB.Background = new SolidColorBrush(Colors.Red);
                     ValidationError(8, true);
@@ -463,14 +463,14 @@ namespace LandOWar.Views
                     switch ((loopingSelector1.DataSource.SelectedItem).ToString())
                     {
                         case troop1:
-                            if (num > maxWaveCount || num > troop1count)
+                            if (wave1countvalue > maxWaveCount || wave1countvalue > troop1count)
                             {
                                 wave1count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop1count)
+                                if (wave1countvalue > troop1count)
                                 {
                                     ValidationError(2, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave1countvalue > maxWaveCount)
                                 {
                                     ValidationError(5, true);
                                 }
@@ -478,25 +478,25 @@ namespace LandOWar.Views
                             else
                             {
                                 wave1count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop1count)
+                                if (wave1countvalue <= troop1count)
                                 {
                                     ValidationError(2, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave1countvalue <= maxWaveCount)
                                 {
                                     ValidationError(5, false);
                                 }
                             }
                             break;
                         case troop2:
-                            if (num > maxWaveCount || num > troop2count)
+                            if (wave1countvalue > maxWaveCount || wave1countvalue > troop2count)
                             {
                                 wave1count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop2count)
+                                if (wave1countvalue > troop2count)
                                 {
                                     ValidationError(2, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave1countvalue > maxWaveCount)
                                 {
                                     ValidationError(5, true);
                                 }
@@ -504,25 +504,25 @@ namespace LandOWar.Views
                             else
                             {
                                 wave1count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop2count)
+                                if (wave1countvalue <= troop2count)
                                 {
                                     ValidationError(2, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave1countvalue <= maxWaveCount)
                                 {
                                     ValidationError(5, false);
                                 }
                             }
                             break;
                         case troop3:
-                            if (num > maxWaveCount || num > troop3count)
+                            if (wave1countvalue > maxWaveCount || wave1countvalue > troop3count)
                             {
                                 wave1count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop3count)
+                                if (wave1countvalue > troop3count)
                                 {
                                     ValidationError(2, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave1countvalue > maxWaveCount)
                                 {
                                     ValidationError(5, true);
                                 }
@@ -530,11 +530,11 @@ namespace LandOWar.Views
                             else
                             {
                                 wave1count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop3count)
+                                if (wave1countvalue <= troop3count)
                                 {
                                     ValidationError(2, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave1countvalue <= maxWaveCount)
                                 {
                                     ValidationError(5, false);
                                 }
@@ -555,8 +555,8 @@ namespace LandOWar.Views
             ValidationError(6, false);
             try
             {
-                int num = Convert.ToInt32(wave2count_TB.Text);
-                if (num < 0 || (num % 1) != 0)
+                int wave2countvalue = Convert.ToInt32(wave2count_TB.Text);
+                if (wave2countvalue < 0 || (wave2countvalue % 1) != 0)
                 {
                     wave2count_TB.Background = new SolidColorBrush(Colors.Red);
                     ValidationError(9, true);
@@ -567,14 +567,14 @@ namespace LandOWar.Views
                     switch ((loopingSelector2.DataSource.SelectedItem).ToString())
                     {
                         case troop1:
-                            if (num > maxWaveCount || num > troop1count)
+                            if (wave2countvalue > maxWaveCount || wave2countvalue > troop1count)
                             {
                                 wave2count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop1count)
+                                if (wave2countvalue > troop1count)
                                 {
                                     ValidationError(3, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave2countvalue > maxWaveCount)
                                 {
                                     ValidationError(6, true);
                                 }
@@ -582,25 +582,25 @@ namespace LandOWar.Views
                             else
                             {
                                 wave2count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop1count)
+                                if (wave2countvalue <= troop1count)
                                 {
                                     ValidationError(3, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave2countvalue <= maxWaveCount)
                                 {
                                     ValidationError(6, false);
                                 }
                             }
                             break;
                         case troop2:
-                            if (num > maxWaveCount || num > troop2count)
+                            if (wave2countvalue > maxWaveCount || wave2countvalue > troop2count)
                             {
                                 wave2count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop2count)
+                                if (wave2countvalue > troop2count)
                                 {
                                     ValidationError(3, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave2countvalue > maxWaveCount)
                                 {
                                     ValidationError(6, true);
                                 }
@@ -608,25 +608,25 @@ namespace LandOWar.Views
                             else
                             {
                                 wave2count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop2count)
+                                if (wave2countvalue <= troop2count)
                                 {
                                     ValidationError(3, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave2countvalue <= maxWaveCount)
                                 {
                                     ValidationError(6, false);
                                 }
                             }
                             break;
                         case troop3:
-                            if (num > maxWaveCount || num > troop3count)
+                            if (wave2countvalue > maxWaveCount || wave2countvalue > troop3count)
                             {
                                 wave2count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop3count)
+                                if (wave2countvalue > troop3count)
                                 {
                                     ValidationError(3, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave2countvalue > maxWaveCount)
                                 {
                                     ValidationError(6, true);
                                 }
@@ -634,11 +634,11 @@ namespace LandOWar.Views
                             else
                             {
                                 wave2count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop3count)
+                                if (wave2countvalue <= troop3count)
                                 {
                                     ValidationError(3, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave2countvalue <= maxWaveCount)
                                 {
                                     ValidationError(6, false);
                                 }
@@ -659,8 +659,8 @@ namespace LandOWar.Views
             ValidationError(7, false);
             try
             {
-                int num = Convert.ToInt32(wave3count_TB.Text);
-                if (num < 0 || (num % 1) != 0)
+                int wave3countvalue = Convert.ToInt32(wave3count_TB.Text);
+                if (wave3countvalue < 0 || (wave3countvalue % 1) != 0)
                 {
                     wave3count_TB.Background = new SolidColorBrush(Colors.Red);
                     ValidationError(10, true);
@@ -671,14 +671,14 @@ namespace LandOWar.Views
                     switch ((loopingSelector3.DataSource.SelectedItem).ToString())
                     {
                         case troop1:
-                            if (num > maxWaveCount || num > troop1count)
+                            if (wave3countvalue > maxWaveCount || wave3countvalue > troop1count)
                             {
                                 wave3count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop1count)
+                                if (wave3countvalue > troop1count)
                                 {
                                     ValidationError(4, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave3countvalue > maxWaveCount)
                                 {
                                     ValidationError(7, true);
                                 }
@@ -686,25 +686,25 @@ namespace LandOWar.Views
                             else
                             {
                                 wave3count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop1count)
+                                if (wave3countvalue <= troop1count)
                                 {
                                     ValidationError(4, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave3countvalue <= maxWaveCount)
                                 {
                                     ValidationError(7, false);
                                 }
                             }
                             break;
                         case troop2:
-                            if (num > maxWaveCount || num > troop2count)
+                            if (wave3countvalue > maxWaveCount || wave3countvalue > troop2count)
                             {
                                 wave3count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop2count)
+                                if (wave3countvalue > troop2count)
                                 {
                                     ValidationError(4, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave3countvalue > maxWaveCount)
                                 {
                                     ValidationError(7, true);
                                 }
@@ -712,25 +712,25 @@ namespace LandOWar.Views
                             else
                             {
                                 wave3count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop2count)
+                                if (wave3countvalue <= troop2count)
                                 {
                                     ValidationError(4, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave3countvalue <= maxWaveCount)
                                 {
                                     ValidationError(7, false);
                                 }
                             }
                             break;
                         case troop3:
-                            if (num > maxWaveCount || num > troop3count)
+                            if (wave3countvalue > maxWaveCount || wave3countvalue > troop3count)
                             {
                                 wave3count_TB.Background = new SolidColorBrush(Colors.Red);
-                                if (num > troop3count)
+                                if (wave3countvalue > troop3count)
                                 {
                                     ValidationError(4, true);
                                 }
-                                if (num > maxWaveCount)
+                                if (wave3countvalue > maxWaveCount)
                                 {
                                     ValidationError(7, true);
                                 }
@@ -738,11 +738,11 @@ namespace LandOWar.Views
                             else
                             {
                                 wave3count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                if (num <= troop3count)
+                                if (wave3countvalue <= troop3count)
                                 {
                                     ValidationError(4, false);
                                 }
-                                if (num <= maxWaveCount)
+                                if (wave3countvalue <= maxWaveCount)
                                 {
                                     ValidationError(7, false);
                                 }

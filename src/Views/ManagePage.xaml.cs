@@ -762,9 +762,9 @@ namespace LandOWar.Views
             ValidationError(5, false);
             try
             {
-                int troop1Count = Convert.ToInt32(this.wave1count_TB.Text);
+                int wave1countvalue = Convert.ToInt32(this.wave1count_TB.Text);
 
-                if (troop1Count < 0 || troop1Count % 1 != 0)
+                if (wave1countvalue < 0 || wave1countvalue % 1 != 0)
                 {
                     this.wave1count_TB.Background = new SolidColorBrush(Colors.Red);
                     ValidationError(8, true);
@@ -777,10 +777,10 @@ namespace LandOWar.Views
                             case troop1:
                                 this.totalWave1Count = Convert.ToInt32(this.wave1count_TB.Text) + getGridSwordmanTotal();
 
-                                if (this.totalWave1Count > this.maxWaveCount || troop1Count > this.troop1count)
+                                if (this.totalWave1Count > this.maxWaveCount || wave1countvalue > this.troop1count)
                                 {
                                     this.wave1count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop1count)
+                                    if (wave1countvalue > this.troop1count)
                                     {
                                         ValidationError(2, true);
                                     }
@@ -792,7 +792,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave1count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop1count)
+                                    if (wave1countvalue <= this.troop1count)
                                     {
                                         ValidationError(2, false);
                                     }
@@ -805,10 +805,10 @@ namespace LandOWar.Views
                             case troop2:
                                 this.totalWave1Count = Convert.ToInt32(this.wave1count_TB.Text) + getGridCavTotal();
 
-                                if (this.totalWave1Count > this.maxWaveCount || troop1Count > this.troop2count)
+                                if (this.totalWave1Count > this.maxWaveCount || wave1countvalue > this.troop2count)
                                 {
                                     this.wave1count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > troop2count)
+                                    if (wave1countvalue > troop2count)
                                     {
                                         ValidationError(2, true);
                                     }
@@ -820,7 +820,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave1count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= troop2count)
+                                    if (wave1countvalue <= troop2count)
                                     {
                                         ValidationError(2, false);
                                     }
@@ -833,10 +833,10 @@ namespace LandOWar.Views
                             case troop3:
                                 this.totalWave1Count = Convert.ToInt32(this.wave1count_TB.Text) + getGridArcherTotal();
 
-                                if (this.totalWave1Count > this.maxWaveCount || troop1Count > this.troop3count)
+                                if (this.totalWave1Count > this.maxWaveCount || wave1countvalue > this.troop3count)
                                 {
                                     this.wave1count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop3count)
+                                    if (wave1countvalue > this.troop3count)
                                     {
                                         ValidationError(2, true);
                                     }
@@ -848,7 +848,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave1count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop3count)
+                                    if (wave1countvalue <= this.troop3count)
                                     {
                                         ValidationError(2, false);
                                     }
@@ -877,9 +877,9 @@ namespace LandOWar.Views
             ValidationError(6, false);
             try
             {
-                int troop1Count = Convert.ToInt32(this.wave2count_TB.Text);
+                int wave2countvalue = Convert.ToInt32(this.wave2count_TB.Text);
 
-                if (troop1Count < 0 || troop1Count % 1 != 0)
+                if (wave2countvalue < 0 || wave2countvalue % 1 != 0)
                 {
                     this.wave2count_TB.Background = new SolidColorBrush(Colors.Red);
                     ValidationError(9, true);
@@ -892,10 +892,10 @@ namespace LandOWar.Views
                             case troop1:
                                 this.totalWave2Count = Convert.ToInt32(this.wave2count_TB.Text) + getGridSwordmanTotal();
 
-                                if (this.totalWave2Count > this.maxWaveCount || troop1Count > this.troop1count)
+                                if (this.totalWave2Count > this.maxWaveCount || wave2countvalue > this.troop1count)
                                 {
                                     this.wave2count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop1count)
+                                    if (wave2countvalue > this.troop1count)
                                     {
                                         ValidationError(3, true);
                                     }
@@ -907,7 +907,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave2count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop1count)
+                                    if (wave2countvalue <= this.troop1count)
                                     {
                                         ValidationError(3, false);
                                     }
@@ -920,10 +920,10 @@ namespace LandOWar.Views
                             case troop2:
                                 this.totalWave2Count = Convert.ToInt32(this.wave2count_TB.Text) + getGridCavTotal();
 
-                                if (this.totalWave2Count > this.maxWaveCount || troop1Count > this.troop2count)
+                                if (this.totalWave2Count > this.maxWaveCount || wave2countvalue > this.troop2count)
                                 {
                                     this.wave2count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > troop2count)
+                                    if (wave2countvalue > troop2count)
                                     {
                                         ValidationError(3, true);
                                     }
@@ -935,7 +935,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave2count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= troop2count)
+                                    if (wave2countvalue <= troop2count)
                                     {
                                         ValidationError(3, false);
                                     }
@@ -948,10 +948,10 @@ namespace LandOWar.Views
                             case troop3:
                                 this.totalWave2Count = Convert.ToInt32(this.wave2count_TB.Text) + getGridArcherTotal();
 
-                                if (this.totalWave2Count > this.maxWaveCount || troop1Count > this.troop3count)
+                                if (this.totalWave2Count > this.maxWaveCount || wave2countvalue > this.troop3count)
                                 {
                                     this.wave2count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop3count)
+                                    if (wave2countvalue > this.troop3count)
                                     {
                                         ValidationError(3, true);
                                     }
@@ -963,7 +963,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave2count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop3count)
+                                    if (wave2countvalue <= this.troop3count)
                                     {
                                         ValidationError(3, false);
                                     }
@@ -992,9 +992,9 @@ namespace LandOWar.Views
             ValidationError(7, false);
             try
             {
-                int troop1Count = Convert.ToInt32(this.wave3count_TB.Text);
+                int wave3countvalue = Convert.ToInt32(this.wave3count_TB.Text);
 
-                if (troop1Count < 0 || troop1Count % 1 != 0)
+                if (wave3countvalue < 0 || wave3countvalue % 1 != 0)
                 {
                     this.wave3count_TB.Background = new SolidColorBrush(Colors.Red);
                     ValidationError(10, true);
@@ -1007,10 +1007,10 @@ namespace LandOWar.Views
                             case troop1:
                                 this.totalWave3Count = Convert.ToInt32(this.wave3count_TB.Text) + getGridSwordmanTotal();
 
-                                if (this.totalWave3Count > this.maxWaveCount || troop1Count > this.troop1count)
+                                if (this.totalWave3Count > this.maxWaveCount || wave3countvalue > this.troop1count)
                                 {
                                     this.wave3count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop1count)
+                                    if (wave3countvalue > this.troop1count)
                                     {
                                         ValidationError(4, true);
                                     }
@@ -1022,7 +1022,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave3count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop1count)
+                                    if (wave3countvalue <= this.troop1count)
                                     {
                                         ValidationError(4, false);
                                     }
@@ -1035,10 +1035,10 @@ namespace LandOWar.Views
                             case troop2:
                                 this.totalWave3Count = Convert.ToInt32(this.wave3count_TB.Text) + getGridCavTotal();
 
-                                if (this.totalWave3Count > this.maxWaveCount || troop1Count > this.troop2count)
+                                if (this.totalWave3Count > this.maxWaveCount || wave3countvalue > this.troop2count)
                                 {
                                     this.wave3count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop2count)
+                                    if (wave3countvalue > this.troop2count)
                                     {
                                         ValidationError(4, true);
                                     }
@@ -1050,7 +1050,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave3count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop2count)
+                                    if (wave3countvalue <= this.troop2count)
                                     {
                                         ValidationError(4, false);
                                     }
@@ -1063,10 +1063,10 @@ namespace LandOWar.Views
                             case troop3:
                                 this.totalWave3Count = Convert.ToInt32(this.wave3count_TB.Text) + getGridArcherTotal();
 
-                                if (this.totalWave3Count > this.maxWaveCount || troop1Count > this.troop3count)
+                                if (this.totalWave3Count > this.maxWaveCount || wave3countvalue > this.troop3count)
                                 {
                                     this.wave3count_TB.Background = new SolidColorBrush(Colors.Red);
-                                    if (troop1Count > this.troop3count)
+                                    if (wave3countvalue > this.troop3count)
                                     {
                                         ValidationError(4, true);
                                     }
@@ -1078,7 +1078,7 @@ namespace LandOWar.Views
                                 else
                                 {
                                     this.wave3count_TB.Background = new SolidColorBrush(Colors.LightGray);
-                                    if (troop1Count <= this.troop3count)
+                                    if (wave3countvalue <= this.troop3count)
                                     {
                                         ValidationError(4, false);
                                     }
