@@ -343,8 +343,7 @@ namespace LandOWar
                             attack_BTN.Content = "Attack!";
                             bgCanvas.Background = new SolidColorBrush(Color.FromArgb(255, 98, 19, 19));
                             GridName_text.Text = gridO[0].gridName.ToString() + " (" + gridO[0].userID.ToString() + ")";
-                            int? tempNum = gridO[0].quantity1 + gridO[0].quantity2 + gridO[0].quantity3;
-                            GridDef_text.Text = "Defending Troops: " + (tempNum).ToString();
+                            GridDef_text.Text = "Defending Troops: " + (gridO[0].quantity1 + gridO[0].quantity2 + gridO[0].quantity3).ToString();
                             currentTerritoryType = 2;
                             errorCount6 = 0;
                             errorCount8 = 0;
@@ -364,8 +363,7 @@ namespace LandOWar
                             attack_BTN.Content = "Manage";
                             bgCanvas.Background = new SolidColorBrush(System.Windows.Media.Colors.Green);
                             GridName_text.Text = gridO[0].gridName.ToString() + " (" + gridO[0].userID.ToString() + ")";
-                            int? tempNum = gridO[0].quantity1 + gridO[0].quantity2 + gridO[0].quantity3;
-                            GridDef_text.Text = "Defending Troops: " + (tempNum).ToString();
+                            GridDef_text.Text = "Defending Troops: " + (gridO[0].quantity1 + gridO[0].quantity2 + gridO[0].quantity3).ToString();
                             currentTerritoryType = 1;
                             errorCount6 = 0;
                             errorCount8 = 0;
@@ -473,7 +471,7 @@ namespace LandOWar
                                     break;
                             }
 
-                            int? strength = aGrid[n].quantity1 + aGrid[n].quantity2 + aGrid[n].quantity3;
+                            int strength = aGrid[n].quantity1 + aGrid[n].quantity2 + aGrid[n].quantity3;
 
                             string colorImg = "";
                             string picSource = "";

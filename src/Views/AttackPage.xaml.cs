@@ -554,11 +554,9 @@ namespace LandOWar.Views
             // The indexer throws if "loggedInUserID", "gridLat" or "gridLong" is missing from the
             // URI that opened this page.
             userID = NavigationContext.QueryString["loggedInUserID"];
-            string gridLatString = NavigationContext.QueryString["gridLat"];
             // On a parse failure, TryParse sets gLat to 0, so a bad coordinate is sent on as 0.
-            Double.TryParse(gridLatString, out gLat);
-            gridLatString = NavigationContext.QueryString["gridLong"];
-            Double.TryParse(gridLatString, out gLong);
+            Double.TryParse(NavigationContext.QueryString["gridLat"], out gLat);
+            Double.TryParse(NavigationContext.QueryString["gridLong"], out gLong);
             // The troop type IDs of the three waves. An ID stays empty if no digit matches.
             string wave1ID = "";
             string wave2ID = "";

@@ -1023,10 +1023,8 @@ namespace LandOWar.Views
                 loopingSelector1.Focus();
                 EnableItems(false);
                 userID = this.NavigationContext.QueryString["loggedInUserID"];
-                string qs = this.NavigationContext.QueryString["gridLat"];
-                Double.TryParse(qs, out gLat);
-                qs = this.NavigationContext.QueryString["gridLong"];
-                Double.TryParse(qs, out gLong);
+                Double.TryParse(this.NavigationContext.QueryString["gridLat"], out gLat);
+                Double.TryParse(this.NavigationContext.QueryString["gridLong"], out gLong);
                 if ((loopingSelector1.DataSource.SelectedItem).ToString().Contains("0"))
                     wave1ID = "0";
                 else if ((loopingSelector1.DataSource.SelectedItem).ToString().Contains("1"))

@@ -27,7 +27,7 @@ namespace LandOWar.Views
         }
         private void login_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (userID_TB.Text != "" && password_TB.Password.ToString() != "")
+            if (userID_TB.Text != "" && password_TB.Password != "")
             {
                 error_TBLK.Text = "Logging In...";
                 login();
@@ -49,7 +49,7 @@ namespace LandOWar.Views
             currentUserID = userID_TB.Text;  
 
             var userQuery = from userID in context.users
-                       where userID.userID.Equals(userID_TB.Text) && userID.password.Equals(password_TB.Password.ToString())
+                       where userID.userID.Equals(userID_TB.Text) && userID.password.Equals(password_TB.Password)
                        select userID;
             
 

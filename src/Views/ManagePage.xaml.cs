@@ -79,10 +79,8 @@ namespace LandOWar.Views
                 troop3count = Convert.ToInt32(NavigationContext.QueryString["pike"]);
                 userID = NavigationContext.QueryString["loggedInUserID"];
 
-                string s = NavigationContext.QueryString["gridLat"];
-                Double.TryParse(s, out gLat);
-                s = NavigationContext.QueryString["gridLong"];
-                Double.TryParse(s, out gLong);
+                Double.TryParse(NavigationContext.QueryString["gridLat"], out gLat);
+                Double.TryParse(NavigationContext.QueryString["gridLong"], out gLong);
             }
             catch (Exception ex)
             {                
